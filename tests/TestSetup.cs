@@ -1,0 +1,25 @@
+using System.Runtime.CompilerServices;
+using Utilities;
+using Xunit;
+
+// LogHelper is a singleton with static settings: its tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Utilities.Tests
+{
+	internal static class TestSetup
+	{
+		/// <summary>
+		/// Made once before any test, as a program would at its start: the instance is made with AsyncLog true so that
+		/// its background thread runs, and the deletion timer is made with a short interval by the first DeleteLogFile.
+		/// </summary>
+		[ModuleInitializer]
+		internal static void Init()
+		{
+			LogHelper.DeleteLogInterval = 200;
+			LogHelper.AsyncLog = true;
+			_ = LogHelper.Instance;
+			LogHelper.AsyncLog = false;
+		}
+	}
+}
