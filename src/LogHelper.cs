@@ -39,6 +39,10 @@ namespace Utilities
 		/// 是否对日志内容进行加密
 		/// </summary>
 		public static bool EncryptLog = false;
+		/// <summary>
+		/// 日志加密的密钥，8个ASCII字符
+		/// </summary>
+		public static string EncryptKey = "CHANGEME";
 
 		public event EventHandler<LogWrittenEventArgs> LogWritten;
 
@@ -166,7 +170,13 @@ namespace Utilities
 				RaiseLogWritten(message, logLevel);
 			}
 			else
+			{
+				lock (_logLock)
+				{
+					if (LogWriteThread == null) InitLogWriteThread();
+				}
 				LogDataBufferCol.Add(new LogData(logLevel, message, addLineFeed));
+			}
 		}
 
 		private class LogData
@@ -184,7 +194,7 @@ namespace Utilities
 
 		private void WriteLogCore(LogLevel logLevel, string message, bool addLineFeed = true)
 		{
-			if (EncryptLog) message = StringUtility.DESEncrypt(message, "CHANGEME");
+			if (EncryptLog) message = StringUtility.DESEncrypt(message, EncryptKey);
 			if (addLineFeed) message += Environment.NewLine;
 			switch (logLevel)
 			{
@@ -246,19 +256,25 @@ namespace Utilities
 			DeleteLogFileCore(logInfo);
 			if (DeleteLogRegularly)
 			{
-				if (!LogsToDelete.Contains(logInfo)) LogsToDelete.Add(logInfo);
-				if (DeleteLogTimer == null)
+				lock (LogsToDelete)
 				{
-					DeleteLogTimer = new System.Timers.Timer(DeleteLogInterval);
-					DeleteLogTimer.Elapsed += DeleteLogTimer_Elapsed;
-					DeleteLogTimer.Start();
+					if (!LogsToDelete.Contains(logInfo)) LogsToDelete.Add(logInfo);
+					if (DeleteLogTimer == null)
+					{
+						DeleteLogTimer = new System.Timers.Timer(DeleteLogInterval);
+						DeleteLogTimer.Elapsed += DeleteLogTimer_Elapsed;
+						DeleteLogTimer.Start();
+					}
 				}
 			}
 		}
 		private static void DeleteLogTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			foreach (var log in LogsToDelete)
-				DeleteLogFileCore(log);
+			lock (LogsToDelete)
+			{
+				foreach (var log in LogsToDelete)
+					DeleteLogFileCore(log);
+			}
 		}
 
 		private static void DeleteLogFileCore(LogDeletionInfo info)

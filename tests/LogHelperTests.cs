@@ -58,6 +58,7 @@ namespace Utilities.Tests
 			var caller = Environment.CurrentManagedThreadId;
 			var writer = new TaskCompletionSource<int>();
 			EventHandler<LogWrittenEventArgs> onLog = (sender, e) => { if (e.Message == marker) writer.TrySetResult(Environment.CurrentManagedThreadId); };
+			// the instance already exists when async writing is turned on
 			LogHelper.Instance.LogWritten += onLog;
 			LogHelper.AsyncLog = true;
 			try
@@ -80,6 +81,7 @@ namespace Utilities.Tests
 			var marker = "secret " + Guid.NewGuid();
 			var before = ReadLog("Info").Length;
 			LogHelper.EncryptLog = true;
+			LogHelper.EncryptKey = "0therKey";
 			try
 			{
 				LogHelper.Info(marker);
@@ -87,6 +89,7 @@ namespace Utilities.Tests
 			finally
 			{
 				LogHelper.EncryptLog = false;
+				LogHelper.EncryptKey = "CHANGEME";
 			}
 
 			var line = ReadLog("Info").Substring(before).Trim();
@@ -94,7 +97,7 @@ namespace Utilities.Tests
 			var cipher = Convert.FromBase64String(line.Substring(line.LastIndexOf(' ') + 1));
 			using (var des = DES.Create())
 			{
-				des.Key = des.IV = Encoding.ASCII.GetBytes("CHANGEME");
+				des.Key = des.IV = Encoding.ASCII.GetBytes("0therKey");
 				Assert.Equal(marker, Encoding.UTF8.GetString(des.CreateDecryptor().TransformFinalBlock(cipher, 0, cipher.Length)));
 			}
 		}

@@ -10,16 +10,12 @@ namespace Utilities.Tests
 	internal static class TestSetup
 	{
 		/// <summary>
-		/// Made once before any test, as a program would at its start: the instance is made with AsyncLog true so that
-		/// its background thread runs, and the deletion timer is made with a short interval by the first DeleteLogFile.
+		/// Set once before any test, as a program would at its start: the deletion timer is made with a short interval by the first DeleteLogFile.
 		/// </summary>
 		[ModuleInitializer]
 		internal static void Init()
 		{
 			LogHelper.DeleteLogInterval = 200;
-			LogHelper.AsyncLog = true;
-			_ = LogHelper.Instance;
-			LogHelper.AsyncLog = false;
 		}
 	}
 }
