@@ -77,8 +77,7 @@ namespace Utilities
 
 		private LogHelper()
 		{
-			var loggerRepository = log4net.LogManager.GetAllRepositories();
-			if (!loggerRepository.Any(rp => rp.Name == LogRepositoryName))
+			if (!log4net.LogManager.GetAllRepositories().Any(rp => rp.Name == LogRepositoryName))
 			{
 				var rep = log4net.LogManager.CreateRepository(LogRepositoryName);
 				log4net.Config.XmlConfigurator.ConfigureAndWatch(rep, new FileInfo(log4netConfigFile));
